@@ -1,0 +1,16 @@
+using System;
+
+public class PlayerMap
+{
+    public int RewiredPlayerId
+    {
+        get;
+        set;
+    }
+
+    public Guid RandomId
+    {
+        get;
+        set;
+    }
+}
