@@ -875,6 +875,8 @@ public class NetworkController : MonoBehaviour
         if (!NetworkClient.active) return;
 
         Debug.Log("DEBUG - NetworkController - ShowLobbyView");
+
+        UI.instance.ChangeScreen("Multiplayer");
     }
 
     [ClientCallback]

@@ -90,7 +90,7 @@ public class UI : MonoBehaviour
             
             PlayerController result = GetPlayerController(offlinePlayersCount);
             
-            result.playerId = offlinePlayersCount;
+            result.playerId = offlinePlayersCount - 1;
             result.playerName = playerName;
             result.rewiredPlayerId = rewiredPlayerId;
         } else if (currentScreen.Equals("Online"))
@@ -337,6 +337,7 @@ public class UI : MonoBehaviour
             }
             else if (buttonName.Equals("ExitButton"))
             {
+                Application.Quit();
             }
         }
         else if (currentScreen.Equals("Offline"))
