@@ -104,13 +104,13 @@ namespace Mirror
             }
         }
 
-        internal static void Read(NetworkConnection conn, Action<Packet> onPacket, Action onClosed)
+        internal static void Read(Stream stream, Action<Packet> onPacket, Action onClosed)
         {
             new Thread(() =>
             {
                 try
                 {
-                    var reader = new BinaryReader(conn.stream);
+                    var reader = new BinaryReader(stream);
                     while (true)
                     {
                         var packet = JsonSerializer.Deserialize<Packet>(reader.ReadBytes(reader.ReadInt32()), options);
@@ -220,7 +220,7 @@ namespace Mirror
                     client.NoDelay = true;
                     var conn = new NetworkConnectionToClient { stream = client.GetStream() };
                     Wire.Post(() => connections.Add(conn));
-                    Wire.Read(conn, packet => OnPacket(conn, packet), () => OnDisconnected(conn));
+                    Wire.Read(conn.stream, packet => OnPacket(conn, packet), () => OnDisconnected(conn));
                 }
             }) { IsBackground = true }.Start();
         }
@@ -374,9 +374,10 @@ namespace Mirror
 
             new Thread(() =>
             {
+                Stream stream;
                 try
                 {
-                    conn.stream = new TcpClient(address, port) { NoDelay = true }.GetStream();
+                    stream = new TcpClient(address, port) { NoDelay = true }.GetStream();
                 }
                 catch (SocketException)
                 {
@@ -384,8 +385,13 @@ namespace Mirror
                     return;
                 }
 
-                Wire.Post(() => NetworkManager.singleton.OnClientConnect());
-                Wire.Read(conn, OnPacket, () => OnDisconnected(conn));
+                // Until then, what the client sends is dropped, as Mirror does before it is connected.
+                Wire.Post(() =>
+                {
+                    conn.stream = stream;
+                    NetworkManager.singleton.OnClientConnect();
+                });
+                Wire.Read(stream, OnPacket, () => OnDisconnected(conn));
             }) { IsBackground = true }.Start();
         }
 
