@@ -73,7 +73,7 @@ namespace Mirror
     {
         public string type;
         public uint netId;
-        public string method;
+        public string name;
         public bool owned;
         public JsonElement? data;
     }
@@ -328,7 +328,7 @@ namespace Mirror
 
                     if (visible && identity.observers.Add(conn))
                     {
-                        conn.Write(new Packet { type = "$spawn", netId = identity.netId, method = identity.assetId, owned = identity.connectionToClient == conn });
+                        conn.Write(new Packet { type = "$spawn", netId = identity.netId, name = identity.assetId, owned = identity.connectionToClient == conn });
                     }
                     else if (!visible && identity.observers.Remove(conn))
                     {
@@ -400,7 +400,7 @@ namespace Mirror
             if (packet.type == "$spawn")
             {
                 NetworkManager manager = NetworkManager.singleton;
-                GameObject prefab = manager.spawnPrefabs.Append(manager.playerPrefab).First(candidate => candidate.name == packet.method);
+                GameObject prefab = manager.spawnPrefabs.Append(manager.playerPrefab).First(candidate => candidate.name == packet.name);
                 var identity = Object.Instantiate(prefab).GetComponent<NetworkIdentity>();
                 identity.netId = packet.netId;
                 spawned[packet.netId] = identity;
@@ -467,7 +467,7 @@ namespace Mirror
             {
                 type = "$call",
                 netId = behaviour.netIdentity.netId,
-                method = behaviour.GetType().Name + "." + methodName,
+                name = behaviour.GetType().Name + "." + methodName,
                 data = JsonSerializer.SerializeToElement(args.Select(arg => arg is NetworkConnection ? null : arg).ToArray(), Wire.options)
             };
 
@@ -506,7 +506,7 @@ namespace Mirror
                 return;
             }
 
-            string[] names = packet.method.Split('.');
+            string[] names = packet.name.Split('.');
             NetworkBehaviour behaviour = identity.GetComponents<NetworkBehaviour>().First(candidate => candidate.GetType().Name == names[0]);
             MethodInfo method = behaviour.GetType().GetMethod(names[1], flags);
             var command = method.GetCustomAttribute<CommandAttribute>();

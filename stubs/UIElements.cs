@@ -45,7 +45,7 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public class IStyle
+    public class InlineStyle
     {
         public DisplayStyle display;
         public StyleColor? color;
@@ -58,7 +58,7 @@ namespace UnityEngine.UIElements
         private bool enabled = true;
 
         public string name;
-        public IStyle style { get; } = new IStyle();
+        public InlineStyle style { get; } = new InlineStyle();
         public VisualElement parent { get; private set; }
 
         public bool enabledInHierarchy => enabled && (parent == null || parent.enabledInHierarchy);

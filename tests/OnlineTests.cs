@@ -31,13 +31,18 @@ public sealed class OnlineTests : IDisposable
         server.Dispose();
     }
 
-    // The host's controller 0 is Player 1, the guest's controller 0 Player 2; both ready.
-    private void ReadyPlayers()
+    // The host's controller 0 is Player 1, the guest's controller 0 Player 2.
+    private void JoinPlayers()
     {
         host.Type("press 0 JoinGame");
         guest.Shows("Player1Label: Player 1 conectado");
         guest.Type("press 0 JoinGame");
         host.Shows("Player2Label: Player 2 conectado");
+    }
+
+    private void ReadyPlayers()
+    {
+        JoinPlayers();
         host.Type("press 0 Option4");
         guest.Shows("Player1Ready: Pronto");
         guest.Type("press 0 Option4");
@@ -64,11 +69,7 @@ public sealed class OnlineTests : IDisposable
     [Fact]
     public void Option4TogglesReadyEverywhereAndStartWaitsForEveryPlayer()
     {
-        host.Type("press 0 JoinGame");
-        guest.Shows("Player1Label: Player 1 conectado");
-        guest.Type("press 0 JoinGame");
-        host.Shows("Player2Label: Player 2 conectado");
-
+        JoinPlayers();
         host.Type("press 0 Option4");
         guest.Shows("Player1Ready: Pronto");
         host.Shows("Player1Ready: Pronto", "[StartButton] Iniciar (disabled)");

@@ -2,9 +2,21 @@ using System;
 using System.Text.RegularExpressions;
 using Xunit;
 
-public class ServerTests
+public sealed class ServerTests : IDisposable
 {
     private const string NoMatch = "MatchesListView[0]: Não há partidas criadas no momento |  | ";
+    private readonly int port = Game.FreePort();
+    private readonly Game server;
+
+    public ServerTests()
+    {
+        server = Game.Server(port);
+    }
+
+    public void Dispose()
+    {
+        server.Dispose();
+    }
 
     private static Game MatchList(int port)
     {
@@ -18,8 +30,6 @@ public class ServerTests
     [Fact]
     public void TheDedicatedServerStartsHeadlessAndSendsEachClientTheMatchList()
     {
-        int port = Game.FreePort();
-        using var server = Game.Server(port);
         using var first = MatchList(port);
         using var second = MatchList(port);
 
@@ -31,8 +41,6 @@ public class ServerTests
     [Fact]
     public void MultiplayerListsTheMatchesAndBackReturns()
     {
-        int port = Game.FreePort();
-        using var server = Game.Server(port);
         using var client = MatchList(port);
 
         client.Shows(NoMatch, "[EnterButton] Entrar (disabled)", "[CreateButton] Criar partida", "[BackButton] Voltar");
@@ -43,8 +51,6 @@ public class ServerTests
     [Fact]
     public void TheCreatorIsHostAndEveryListShowsTheMatch()
     {
-        int port = Game.FreePort();
-        using var server = Game.Server(port);
         using var host = MatchList(port);
         using var other = MatchList(port);
         other.Shows(NoMatch);
@@ -58,8 +64,6 @@ public class ServerTests
     [Fact]
     public void AJoinerEntersTheRoomAndTheCountsUpdate()
     {
-        int port = Game.FreePort();
-        using var server = Game.Server(port);
         using var host = MatchList(port);
         using var joiner = MatchList(port);
         using var watcher = MatchList(port);
@@ -79,8 +83,6 @@ public class ServerTests
     [Fact]
     public void LeavingAndCancellingGoBackToTheListWhichUpdates()
     {
-        int port = Game.FreePort();
-        using var server = Game.Server(port);
         using var host = MatchList(port);
         using var guest = MatchList(port);
 
@@ -109,7 +111,7 @@ public class ServerTests
         client.Type("click BackButton");
         client.Shows("[OfflineButton] Offline");
 
-        using var server = Game.Server(port);
+        using var laterServer = Game.Server(port);
         client.Type("click MultiplayerButton");
         client.Shows(NoMatch, "[EnterButton] Entrar (disabled)");
     }
