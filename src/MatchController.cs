@@ -1,6 +1,7 @@
 using UnityEngine;
 using Mirror;
 using System.Collections;
+using System.Linq;
 
 [RequireComponent(typeof(NetworkMatch))]
 public class MatchController : NetworkBehaviour
@@ -36,9 +37,12 @@ public class MatchController : NetworkBehaviour
         Debug.Log("DEBUG - MatchController - OnServerPlayMessage");
         Debug.Log($"serverMatchOperation: {msg.serverMatchOperation}");
 
-        if (msg.serverMatchOperation == ServerMatchOperation.ChoosenAnswer)
+        // One handler serves every match: the answer goes to the sender's match.
+        MatchController match = FindObjectsOfType<MatchController>().FirstOrDefault(controller => controller.matchPlayerData.ContainsKey(conn.identity));
+
+        if (msg.serverMatchOperation == ServerMatchOperation.ChoosenAnswer && match != null)
         {
-            OnServerChoosenAnswer(conn, msg.playerId, msg.optionId);
+            match.OnServerChoosenAnswer(conn, msg.playerId, msg.optionId);
         }
     }
 
@@ -113,7 +117,10 @@ public class MatchController : NetworkBehaviour
     {
         Debug.Log("DEBUG - MatchController - CmdRequestExitGame");
 
-        StartCoroutine(ServerEndMatch(sender, false));
+        if (sender.identity != null && matchPlayerData.ContainsKey(sender.identity))
+        {
+            StartCoroutine(ServerEndMatch(sender, false));
+        }
     }
     #endregion
 
@@ -129,7 +136,7 @@ public class MatchController : NetworkBehaviour
 
         Debug.Log("DEBUG - MatchController - OnPlayerDisconnected");
 
-        if (matchPlayerData.ContainsKey(conn.identity))
+        if (conn.identity != null && matchPlayerData.ContainsKey(conn.identity))
         {
             StartCoroutine(ServerEndMatch(conn, true));
         }           

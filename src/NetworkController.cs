@@ -143,12 +143,12 @@ public class NetworkController : MonoBehaviour
 
         Debug.Log("DEBUG - NetworkController - RequestJoinMatch");
 
-        if (string.IsNullOrWhiteSpace(matchId)) return;
+        if (!Guid.TryParse(matchId, out Guid joinMatchId)) return;
 
         NetworkClient.Send(new ServerMatchMessage
         {
             serverMatchOperation = ServerMatchOperation.Join,
-            matchId = new Guid(matchId)
+            matchId = joinMatchId
         }, Channels.Reliable);
     }
 
@@ -279,6 +279,7 @@ public class NetworkController : MonoBehaviour
                 playerInfos[member] = memberInfo;
                 member.Send(new ClientMatchMessage { clientMatchOperation = ClientMatchOperation.Departed });
             }
+            matchConnections.Remove(hostMatchId);
         }
 
         // remove esta conexão de todas as salas
@@ -288,8 +289,7 @@ public class NetworkController : MonoBehaviour
         }
 
         // 2) Se ele estava dentro de uma sala (convidado), atualiza a sala
-        PlayerInfo info = playerInfos[conn];
-        if (info.matchId != Guid.Empty)
+        if (playerInfos.TryGetValue(conn, out PlayerInfo info) && info.matchId != Guid.Empty)
         {
             // conta 1 jogador a menos na sala
             if (openMatches.TryGetValue(info.matchId, out MatchInfo matchInfo))
@@ -318,6 +318,9 @@ public class NetworkController : MonoBehaviour
                 }
             }
         }
+
+        waitingConnections.Remove(conn);
+        playerInfos.Remove(conn);
 
         // 3) Agora sim atualiza lista de salas disponíveis
         SendMatchList();
@@ -441,6 +444,7 @@ public class NetworkController : MonoBehaviour
 
         var info = playerInfos[conn];
         info.matchId = matchId;
+        info.subPlayersInfo.Clear();
 
         var roomplayers = matchConnections[matchId]
             .Select(playerConn => playerInfos[playerConn])
@@ -459,6 +463,7 @@ public class NetworkController : MonoBehaviour
         var networkMatch = matchObject.GetComponent<NetworkMatch>();
         networkMatch.matchId = matchId;
 
+        NetworkServer.RemovePlayerForConnection(conn, true);
         NetworkServer.AddPlayerForConnection(conn, matchObject);
 
         SendMatchList();
@@ -497,6 +502,7 @@ public class NetworkController : MonoBehaviour
                     clientMatchOperation = ClientMatchOperation.Departed
                 });
             }
+            matchConnections.Remove(matchId);
 
             SendMatchList();
         }
@@ -509,7 +515,8 @@ public class NetworkController : MonoBehaviour
 
         Debug.Log("DEBUG - NetworkController - OnServerJoinMatch");
 
-        if (!matchConnections.ContainsKey(matchId) || !openMatches.ContainsKey(matchId))
+        if (!matchConnections.ContainsKey(matchId) || !openMatches.ContainsKey(matchId)
+            || matchConnections[matchId].Contains(conn) || openMatches[matchId].players >= openMatches[matchId].maxPlayers)
         {
             return;
         }
@@ -521,6 +528,7 @@ public class NetworkController : MonoBehaviour
         matchConnections[matchId].Add(conn);
         var playerinfo = playerInfos[conn];
         playerinfo.matchId = matchId;
+        playerinfo.subPlayersInfo.Clear();
         playerInfos[conn] = playerinfo;
 
         var roomplayers = matchConnections[matchId]
@@ -554,6 +562,7 @@ public class NetworkController : MonoBehaviour
         var networkMatch = playerObject.GetComponent<NetworkMatch>();
         networkMatch.matchId = matchId;
 
+        NetworkServer.RemovePlayerForConnection(conn, true);
         NetworkServer.AddPlayerForConnection(conn, playerObject);
     }
 

@@ -24,12 +24,12 @@ public class PlayerController : MonoBehaviour
 
             void Update()
             {
-                if (rewiredPlayerId != null && player == null)
+                if (rewiredPlayerId != null && player != ReInput.players.GetPlayer(rewiredPlayerId.Value))
                 {
                     player = ReInput.players.GetPlayer(rewiredPlayerId.Value);
                 }
 
-                if (!ReInput.isReady || player == null)
+                if (!ReInput.isReady || player == null || rewiredPlayerId == null)
                 {
                     return;
                 }

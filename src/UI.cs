@@ -123,6 +123,10 @@ public class UI : MonoBehaviour
         {
             result.rewiredPlayerId = playerMap.RewiredPlayerId;
         }
+        else
+        {
+            result.rewiredPlayerId = null;
+        }
     }
 
     public void ChoosenAnswer(int playerId, int optionId)
@@ -348,6 +352,11 @@ public class UI : MonoBehaviour
             } 
             else if (buttonName.Equals("ExitButton"))
             {
+                for (int i = 1; i <= offlinePlayersCount; i++)
+                {
+                    GetPlayerController(i).rewiredPlayerId = null;
+                }
+                offlinePlayersCount = 0;
                 ChangeScreen("MainMenu");
             }
         }
@@ -440,6 +449,13 @@ public class UI : MonoBehaviour
         else if (screen.Equals("OfflineMatch") || screen.Equals("OnlineMatch"))
         {
             PlayersAssignment.instance.PlayerCanAssign(false);
+
+            // Each match starts from zero points
+            for (int i = 1; i <= 8; i++)
+            {
+                GetPlayerController(i).playerPoints = 0;
+            }
+            UpdatePlayersPoints();
 
             if (screen.Equals("OfflineMatch"))
             {

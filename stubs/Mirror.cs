@@ -292,6 +292,16 @@ namespace Mirror
             return true;
         }
 
+        // Only the destroying form is called.
+        public static void RemovePlayerForConnection(NetworkConnectionToClient conn, bool destroyServerObject)
+        {
+            if (conn.identity != null)
+            {
+                Destroy(conn.identity.gameObject);
+                conn.identity = null;
+            }
+        }
+
         public static void Destroy(GameObject obj)
         {
             var identity = obj.GetComponent<NetworkIdentity>();

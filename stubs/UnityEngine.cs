@@ -67,6 +67,11 @@ namespace UnityEngine
         {
             return GameObject.live.SelectMany(gameObject => gameObject.components).FirstOrDefault(type.IsInstanceOfType);
         }
+
+        public static T[] FindObjectsOfType<T>() where T : Object
+        {
+            return GameObject.live.SelectMany(gameObject => gameObject.components).OfType<T>().ToArray();
+        }
     }
 
     public class GameObject : Object

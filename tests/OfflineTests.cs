@@ -45,6 +45,21 @@ public class OfflineTests
     }
 
     [Fact]
+    public void BackInTheLobbyPlayersJoinFromPlayer1Again()
+    {
+        using var game = new Game();
+        game.Type("click OfflineButton", "press 0 JoinGame", "press 1 JoinGame");
+        game.Shows("Player2Label: Player 2 conectado");
+        game.Type("click ExitButton", "click OfflineButton", "press 1 JoinGame", "click StartButton");
+        string screen = game.Shows(s => s.Contains("LabelQuestion: "));
+        Assert.Contains("RankingTop1: Player 1: 0 pontos", screen);
+        Assert.DoesNotContain("RankingTop2", screen);
+
+        game.Type("press 1 Option1");
+        game.Shows(s => s.Contains("Answer1: Y: ") && s.Contains(" (Player 1)"));
+    }
+
+    [Fact]
     public void StartShowsAQuestionItsAnswersAndARankingLineAPlayer()
     {
         using var game = OfflineMatch(0, 1);

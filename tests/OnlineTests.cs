@@ -6,11 +6,11 @@ public sealed class OnlineTests : IDisposable
     private readonly Game server;
     private readonly Game host;
     private readonly Game guest;
+    private readonly int port = Game.FreePort();
 
     // A server and a room: the host's client and a guest's client.
     public OnlineTests()
     {
-        int port = Game.FreePort();
         server = Game.Server(port);
         host = Game.Client(port);
         guest = Game.Client(port);
@@ -136,5 +136,59 @@ public sealed class OnlineTests : IDisposable
         guest.Shows(screen => screen.Contains(" (Player 1)"));
         guest.TypeChangesNothing("press 0 Option2");
         host.TypeChangesNothing("press 0 Option3");
+    }
+
+    [Fact]
+    public void TheSameClientsPlayASecondMatchFromZeroPoints()
+    {
+        StartMatch();
+        guest.Type("press 0 Option2");
+        host.Shows(screen => screen.Contains(" (Player 2)"));
+        guest.Type("send MatchController RequestExitGame");
+        host.Shows("[CreateButton] Criar partida");
+
+        host.Type("click CreateButton");
+        host.Shows("[StartButton] Iniciar (disabled)");
+        guest.Shows(screen => screen.Contains(" | 1 | 8"));
+        guest.Type("select 0", "click EnterButton");
+        guest.Shows("[ExitButton] Sair");
+        // This time the guest's player is Player 1.
+        guest.Type("press 0 JoinGame");
+        guest.Shows(screen => !screen.Contains("Player1Ready: Pronto"));
+        host.Type("press 0 JoinGame");
+        host.Shows(screen => !screen.Contains("Player2Ready: Pronto"));
+        host.Type("press 0 Option4");
+        guest.Type("press 0 Option4");
+        host.Shows("[StartButton] Iniciar");
+
+        host.Type("click StartButton");
+        string question = host.Shows(screen => screen.Contains("LabelQuestion: ")).Split('\n')[0];
+        string screen = guest.Shows(question, "RankingTop1: Player 1: 0 pontos", "RankingTop2: Player 2: 0 pontos");
+        Assert.DoesNotContain("RankingTop3", screen);
+        guest.Type("press 0 Option1");
+        host.Shows(screen => screen.Contains(" (Player 1)"));
+        host.TypeChangesNothing();
+        Assert.Contains("RankingTop2: Player 2: 0 pontos", host.LastScreen);
+    }
+
+    [Fact]
+    public void AnswersStayInTheirMatchWhileAnotherIsPlayed()
+    {
+        StartMatch();
+        using var other = Game.Client(port);
+        other.Type("click MultiplayerButton");
+        other.Shows("[CreateButton] Criar partida");
+        other.Type("click CreateButton");
+        other.Shows("[StartButton] Iniciar (disabled)");
+        other.Type("press 0 JoinGame");
+        other.Shows("Player1Label: Player 1 conectado");
+        other.Type("press 0 Option4");
+        other.Shows("[StartButton] Iniciar");
+        other.Type("click StartButton");
+        other.Shows(screen => screen.Contains("LabelQuestion: "));
+
+        guest.Type("press 0 Option1");
+        host.Shows(screen => screen.Contains(" (Player 2)"));
+        Assert.DoesNotContain("(Player", other.LastScreen);
     }
 }
