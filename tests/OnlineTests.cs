@@ -15,10 +15,15 @@ public sealed class OnlineTests : IDisposable
         host = Game.Client(port);
         guest = Game.Client(port);
         host.Type("click MultiplayerButton");
+        guest.Type("click MultiplayerButton");
         host.Shows("MatchesListView[0]: Não há partidas criadas no momento |  | ");
+        OpenRoom();
+    }
+
+    private void OpenRoom()
+    {
         host.Type("click CreateButton");
         host.Shows("[StartButton] Iniciar (disabled)");
-        guest.Type("click MultiplayerButton");
         guest.Shows(screen => screen.Contains(" | 1 | 8"));
         guest.Type("select 0", "click EnterButton");
         guest.Shows("[ExitButton] Sair");
@@ -147,11 +152,7 @@ public sealed class OnlineTests : IDisposable
         guest.Type("send MatchController RequestExitGame");
         host.Shows("[CreateButton] Criar partida");
 
-        host.Type("click CreateButton");
-        host.Shows("[StartButton] Iniciar (disabled)");
-        guest.Shows(screen => screen.Contains(" | 1 | 8"));
-        guest.Type("select 0", "click EnterButton");
-        guest.Shows("[ExitButton] Sair");
+        OpenRoom();
         // This time the guest's player is Player 1.
         guest.Type("press 0 JoinGame");
         guest.Shows(screen => !screen.Contains("Player1Ready: Pronto"));
