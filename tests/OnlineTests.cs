@@ -178,7 +178,7 @@ public sealed class OnlineTests : IDisposable
         StartMatch();
         using var other = Game.Client(port);
         other.Type("click MultiplayerButton");
-        other.Shows("[CreateButton] Criar partida");
+        other.Shows("MatchesListView[0]: Não há partidas criadas no momento |  | ");
         other.Type("click CreateButton");
         other.Shows("[StartButton] Iniciar (disabled)");
         other.Type("press 0 JoinGame");
