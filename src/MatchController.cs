@@ -37,12 +37,15 @@ public class MatchController : NetworkBehaviour
         Debug.Log("DEBUG - MatchController - OnServerPlayMessage");
         Debug.Log($"serverMatchOperation: {msg.serverMatchOperation}");
 
-        // One handler serves every match: the answer goes to the sender's match.
-        MatchController match = FindObjectsOfType<MatchController>().FirstOrDefault(controller => controller.matchPlayerData.ContainsKey(conn.identity));
-
-        if (msg.serverMatchOperation == ServerMatchOperation.ChoosenAnswer && match != null)
+        if (msg.serverMatchOperation == ServerMatchOperation.ChoosenAnswer)
         {
-            match.OnServerChoosenAnswer(conn, msg.playerId, msg.optionId);
+            // One handler serves every match: the answer goes to the sender's match.
+            MatchController match = FindObjectsOfType<MatchController>().FirstOrDefault(controller => controller.matchPlayerData.ContainsKey(conn.identity));
+
+            if (match != null)
+            {
+                match.OnServerChoosenAnswer(conn, msg.playerId, msg.optionId);
+            }
         }
     }
 
