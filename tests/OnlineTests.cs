@@ -162,8 +162,9 @@ public sealed class OnlineTests : IDisposable
         guest.Type("press 0 Option4");
         host.Shows("[StartButton] Iniciar");
 
+        // Until the new question comes, the first match's last one still shows, answered.
         host.Type("click StartButton");
-        string question = host.Shows(screen => screen.Contains("LabelQuestion: ")).Split('\n')[0];
+        string question = host.Shows(screen => screen.Contains("LabelQuestion: ") && !screen.Contains("(Player 2)")).Split('\n')[0];
         string screen = guest.Shows(question, "RankingTop1: Player 1: 0 pontos", "RankingTop2: Player 2: 0 pontos");
         Assert.DoesNotContain("RankingTop3", screen);
         guest.Type("press 0 Option1");
