@@ -106,7 +106,6 @@ public class NetworkController : MonoBehaviour
             return;
 
         selectedMatch = matchId;
-        MatchInfo matchInfo = openMatches[matchId];
     }
 
     [ClientCallback]
@@ -690,10 +689,6 @@ public class NetworkController : MonoBehaviour
                 });
 
                 SendNewQuestionDelay(player, question, 0);
-
-                PlayerInfo pInfo = playerInfos[player];
-                
-                playerInfos[player] = pInfo;
             }
             // Cleanup match
             playerMatches.Remove(conn);
