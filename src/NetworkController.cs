@@ -26,14 +26,11 @@ public class NetworkController : MonoBehaviour
     internal Guid selectedMatch = Guid.Empty;
     #endregion
 
-    #region VARIAVEIS REFACTOR
-
     public bool isHost;
     public int playerIndex = 1;
     public byte maxPlayers = 8;
 
     public List<PlayerInfo> clientPlayersInfos = new List<PlayerInfo>();
-    #endregion
 
     public GameObject matchControllerPrefab;
     #endregion
@@ -234,7 +231,7 @@ public class NetworkController : MonoBehaviour
     internal void OnStartServer()
     {
         if (!NetworkServer.active) return;
-        Debug.Log("DEBUG - NetworkController - OnStartServer v9");
+        Debug.Log("DEBUG - NetworkController - OnStartServer");
         InitializeData();
 
         NetworkServer.RegisterHandler<ServerMatchMessage>(OnServerMatchMessage);
