@@ -24,7 +24,7 @@ public class PlayerController : MonoBehaviour
 
             void Update()
             {
-                if (rewiredPlayerId != null && player != ReInput.players.GetPlayer(rewiredPlayerId.Value))
+                if (rewiredPlayerId != null)
                 {
                     player = ReInput.players.GetPlayer(rewiredPlayerId.Value);
                 }
